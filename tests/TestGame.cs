@@ -63,7 +63,9 @@ namespace Tests
             }
         }
 
-        public string Api(string path) => Encoding.UTF8.GetString(PlayerStore.Current.Json[path]);
+        /// <summary>An API file as the page serves it, empty until the store has built it.</summary>
+        public string Api(string path) =>
+            PlayerStore.Current != null && PlayerStore.Current.Json.TryGetValue(path, out byte[] json) ? Encoding.UTF8.GetString(json) : "";
 
         public void Dispose()
         {
@@ -75,6 +77,25 @@ namespace Tests
             System.Console.SetOut(_oldOut);
             Environment.CurrentDirectory = _oldDir;
             Directory.Delete(Dir, true);
+        }
+
+        /// <summary>The local character from the player prefab, with one item of its own icon.</summary>
+        public static Player Character(string name, string prefab, ItemDrop.ItemData.ItemType slot)
+        {
+            var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player")).GetComponent<Player>();
+            player.m_playerName = name;
+            var icon = new Texture2D(16, 16);
+            player.EquipItem(new ItemDrop.ItemData
+            {
+                m_dropPrefab = new GameObject(prefab),
+                m_shared = new ItemDrop.ItemData.SharedData
+                {
+                    m_name = "$item_" + prefab, m_itemType = slot,
+                    m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f)) },
+                },
+            });
+            Player.m_localPlayer = player;
+            return player;
         }
 
         public static byte[] Png(int width, int height)

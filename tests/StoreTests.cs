@@ -20,11 +20,16 @@ namespace Tests
             string written = File.ReadAllText(file);
             string api = game.Api("api/players/bjorn.json");
 
+            // Files that cannot be read, or whose id is not their name, are left out.
+            File.WriteAllText(Path.Combine(game.Dir, "cards", "players", "broken.json"), "{\"id\":");
+            File.WriteAllText(Path.Combine(game.Dir, "cards", "players", "other.json"), "{\"id\":\"someone\"}");
             PlayerStore.Stop();
             PlayerStore.Start();
 
             Assert.Equal(written, Json.Write(Read(file).ToJson(), true));
             Assert.Equal(api, game.Api("api/players/bjorn.json"));
+            Assert.Contains("Cannot read broken.json", game.Log);
+            Assert.Contains("cards: 1 players,", game.Log);
             Assert.Contains("\"stats\":[{\"id\":\"Deaths\",\"value\":0}]", api);
             Assert.True(File.Exists(Path.Combine(game.Dir, "cards", "portraits", "bjorn.png")));
         }

@@ -79,24 +79,25 @@ namespace Tests
             Directory.Delete(Dir, true);
         }
 
-        /// <summary>The local character from the player prefab, with one item of its own icon.</summary>
-        public static Player Character(string name, string prefab, ItemDrop.ItemData.ItemType slot)
+        /// <summary>The local character, from the player prefab.</summary>
+        public static Player Character(string name)
         {
             var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player")).GetComponent<Player>();
             player.m_playerName = name;
-            var icon = new Texture2D(16, 16);
-            player.EquipItem(new ItemDrop.ItemData
-            {
-                m_dropPrefab = new GameObject(prefab),
-                m_shared = new ItemDrop.ItemData.SharedData
-                {
-                    m_name = "$item_" + prefab, m_itemType = slot,
-                    m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f)) },
-                },
-            });
             Player.m_localPlayer = player;
             return player;
         }
+
+        /// <summary>An item with an icon of its own.</summary>
+        public static ItemDrop.ItemData Item(string prefab, ItemDrop.ItemData.ItemType slot) => new ItemDrop.ItemData
+        {
+            m_dropPrefab = new GameObject(prefab),
+            m_shared = new ItemDrop.ItemData.SharedData
+            {
+                m_name = "$item_" + prefab, m_itemType = slot,
+                m_icons = new[] { Sprite.Create(new Texture2D(16, 16), new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f)) },
+            },
+        };
 
         public static byte[] Png(int width, int height)
         {

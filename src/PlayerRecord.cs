@@ -36,7 +36,7 @@ internal sealed class SkillRecord { public string id = "", name = ""; public flo
 
 internal sealed class StatRecord { public string id = ""; public float value; }
 
-static class RecordJson
+internal static class RecordJson
 {
     public static Dictionary<string, object> ToJson(object record) =>
         record.GetType().GetFields().ToDictionary(f => f.Name, f => f.GetValue(record) is IList list

@@ -17,15 +17,13 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string dependencyGuid) => DependencyGUID = dependencyGuid;
+        public BepInDependency(string dependencyGuid) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour

@@ -28,14 +28,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
-        {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
     }
 }
 

@@ -95,8 +95,7 @@ namespace UnityEngine
         internal virtual void OnDestroyed() { }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-            Engine.Roots.ToList().Where(g => g.activeSelf)
-                .SelectMany(g => g.GetComponentsInChildren<Component>(false)).OfType<T>().ToArray();
+            Engine.Roots.ToList().SelectMany(g => g.GetComponentsInChildren<T>(false)).ToArray();
     }
 
     public sealed class GameObject : Object
@@ -116,7 +115,6 @@ namespace UnityEngine
             Engine.Roots.Add(this);
         }
 
-        public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -192,7 +190,6 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation;
         public Transform parent { get; private set; }
-        public int childCount => m_children.Count;
 
         public Transform GetChild(int index) => m_children[index];
 

@@ -50,10 +50,10 @@ namespace Tests
             Assert.Throws<InvalidDataException>(() => Protocol.Deserialize(With(4, -1)));
             Assert.Throws<InvalidDataException>(() => Protocol.Deserialize(good.Take(good.Length - 1).ToArray())); // cut portrait
             Assert.Throws<InvalidDataException>(() => Protocol.Deserialize(Protocol.Serialize(Card(Array.Empty<byte>()))));
-            var longName = Card(TestGame.Png(3, 5));
             Assert.Throws<EndOfStreamException>(() => Protocol.Deserialize(good.Take(20).ToArray()));
-            longName.Icons[0].Png = new byte[Protocol.MaxIconBytes + 1];
-            Assert.Throws<InvalidDataException>(() => Protocol.Deserialize(Protocol.Serialize(longName)));
+            var bigIcon = Card(TestGame.Png(3, 5));
+            bigIcon.Icons[0].Png = new byte[Protocol.MaxIconBytes + 1];
+            Assert.Throws<InvalidDataException>(() => Protocol.Deserialize(Protocol.Serialize(bigIcon)));
         }
 
         [Fact]

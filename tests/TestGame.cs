@@ -41,14 +41,20 @@ namespace Tests
 
         public void StartServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = FreePort();
             ZNet.SetServer(true, "Test server", new World("Test World"));
             ZNet.SetServerHost("", Port);
             _net = new GameObject("_NetworkRoot");
             _net.AddComponent<ZNet>();
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>Runs frames until the condition holds.</summary>

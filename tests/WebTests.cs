@@ -15,10 +15,7 @@ namespace Tests
         public void The_page_serves_its_files_the_api_and_images_and_answers_what_it_does_not_serve()
         {
             using var game = new TestGame();
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestGame.FreePort();
             string custom = Path.Combine(game.Dir, "page");
             Directory.CreateDirectory(custom);
             File.WriteAllText(Path.Combine(custom, "style.css"), "body { color: red; }");

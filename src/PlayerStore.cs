@@ -158,7 +158,9 @@ internal static class PlayerStore
     {
         if (_dir == null || peer == null || !OnlineByPeer.TryGetValue(peer.m_uid, out var o)) return;
         OnlineByPeer.Remove(peer.m_uid);
-        if (Players.TryGetValue(o.Id, out var rec)) { CloseSession(rec, Now); Save(rec); }
+        // While another connection of the same player is still online, the open session is that
+        // one's and stays open.
+        if (!OnlineByPeer.Values.Any(x => x.Id == o.Id) && Players.TryGetValue(o.Id, out var rec)) { CloseSession(rec, Now); Save(rec); }
         _dirty = true;
     }
 

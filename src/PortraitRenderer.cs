@@ -113,8 +113,16 @@ namespace ValheimPlayerCards
             finally
             {
                 // Destroy is deferred to the end of the frame, which is fine here because nothing
-                // touches the clone after this point.
-                if (clone != null) { UnityEngine.Object.Destroy(clone); }
+                // touches the clone after this point. The material copies made in
+                // BakePropertyBlocks are not freed with the clone, so they go with it here.
+                if (clone != null)
+                {
+                    foreach (var r in clone.GetComponentsInChildren<Renderer>(true))
+                    {
+                        if (r.HasPropertyBlock()) { foreach (var m in r.materials) { UnityEngine.Object.Destroy(m); } }
+                    }
+                    UnityEngine.Object.Destroy(clone);
+                }
                 if (pinned != null)
                 {
                     foreach (var tex in pinned)

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using ValheimPlayerCards;
 using Xunit;
@@ -32,6 +34,23 @@ namespace Tests
             Assert.Equal(1L, player["sessions"]);
             Assert.InRange((long)player["playSeconds"], 1L, 5L);
             Assert.Single((List<object>)player["recent"]);
+        }
+
+        [Fact]
+        public void A_link_that_drops_after_the_player_joined_again_leaves_the_new_session_open()
+        {
+            using var game = new TestGame();
+            game.StartServer();
+            var old = new RawPeer(game, "Astrid");
+            game.RunUntil(() => game.Api("api/players/astrid.json").Contains("\"sessions\":1"));
+            using var again = new RawPeer(game, "Astrid");
+            game.RunUntil(() => game.Api("api/players/astrid.json").Contains("\"sessions\":2"));
+
+            old.Dispose();
+            game.RunUntil(() => game.Log.Contains("Player Astrid disconnected"));
+            string file = Directory.GetFiles(game.Dir, "astrid.json", SearchOption.AllDirectories).Single();
+            var record = (IDictionary<string, object>)Json.Parse(File.ReadAllText(file));
+            Assert.NotEqual(0L, record["openSince"]);
         }
     }
 }

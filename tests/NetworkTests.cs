@@ -49,8 +49,7 @@ namespace Tests
             old.Dispose();
             game.RunUntil(() => game.Log.Contains("Player Astrid disconnected"));
             string file = Directory.GetFiles(game.Dir, "astrid.json", SearchOption.AllDirectories).Single();
-            var record = (IDictionary<string, object>)Json.Parse(File.ReadAllText(file));
-            Assert.NotEqual(0L, record["openSince"]);
+            Assert.NotEqual(0L, StoreTests.Read(file).openSince);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace Tests
             Assert.Contains("\"online\":0", game.Api("api/players.json"));
         }
 
-        private static PlayerRecord Read(string file) =>
+        internal static PlayerRecord Read(string file) =>
             PlayerRecord.FromJson(Json.Parse(File.ReadAllText(file)) as IDictionary<string, object>);
     }
 }

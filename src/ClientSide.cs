@@ -87,12 +87,12 @@ namespace ValheimPlayerCards
             // A new peer must answer Ready again before anything is sent, even if the previous one
             // had.
             _serverReady = false;
-            peer.m_rpc.Register<ZPackage>("ValheimPlayerCards_Ready", OnReady);
+            peer.m_rpc.Register<ZPackage>(Protocol.RpcReady, OnReady);
 
             ZPackage hello = new ZPackage();
             // Protocol version; OnReady ignores any answer that does not carry the same number.
-            hello.Write(1);
-            peer.m_rpc.Invoke("ValheimPlayerCards_Hello", hello);
+            hello.Write(Protocol.Version);
+            peer.m_rpc.Invoke(Protocol.RpcHello, hello);
         }
 
         public static void Reset()
@@ -111,7 +111,7 @@ namespace ValheimPlayerCards
                 // Only the answer from the peer registered last counts; a late answer from an old
                 // connection is dropped.
                 if (_serverPeer == null || rpc != _serverPeer.m_rpc) return;
-                if (pkg.ReadInt() != 1) return;
+                if (pkg.ReadInt() != Protocol.Version) return;
 
                 _serverMaxBytes = pkg.ReadInt();
                 _serverMinInterval = pkg.ReadInt();
@@ -438,13 +438,13 @@ namespace ValheimPlayerCards
                 ZPackage pkg = new ZPackage();
                 // Every chunk carries the id, its index, the count and the total length, so the
                 // server can put together out-of-order pieces of one upload.
-                pkg.Write(1);
+                pkg.Write(Protocol.Version);
                 pkg.Write(uploadId);
                 pkg.Write(i);
                 pkg.Write(chunks);
                 pkg.Write(bytes.Length);
                 pkg.Write(part);
-                _serverPeer.m_rpc.Invoke("ValheimPlayerCards_Upload", pkg);
+                _serverPeer.m_rpc.Invoke(Protocol.RpcUpload, pkg);
             }
         }
 

@@ -66,8 +66,8 @@ namespace ValheimPlayerCards
 
         public static void RegisterPeer(ZNetPeer peer)
         {
-            peer.m_rpc.Register<ZPackage>("ValheimPlayerCards_Hello", OnHello);
-            peer.m_rpc.Register<ZPackage>("ValheimPlayerCards_Upload", OnUpload);
+            peer.m_rpc.Register<ZPackage>(Protocol.RpcHello, OnHello);
+            peer.m_rpc.Register<ZPackage>(Protocol.RpcUpload, OnUpload);
         }
 
         public static void OnPeerLeft(ZNetPeer peer)
@@ -110,16 +110,16 @@ namespace ValheimPlayerCards
 
                 // Protocol 1 is the only version accepted; a mismatched client is only logged and
                 // never gets the ready reply.
-                if (protocol != 1)
+                if (protocol != Protocol.Version)
                 {
-                    Plugin.Log.LogWarning($"{who} uses ValheimPlayerCards protocol {protocol}, this server uses {1}.");
+                    Plugin.Log.LogWarning($"{who} uses ValheimPlayerCards protocol {protocol}, this server uses {Protocol.Version}.");
                     return;
                 }
 
                 // Ready reply order: protocol, byte limit, minimum interval, largest portrait side
                 // in pixels, then the icon name list.
                 var ready = new ZPackage();
-                ready.Write(1);
+                ready.Write(Protocol.Version);
                 ready.Write(MaxBytes);
                 ready.Write(Plugin.ServerMinIntervalSeconds.Value);
                 ready.Write(2048);
@@ -133,7 +133,7 @@ namespace ValheimPlayerCards
                     ready.Write(name);
                 }
 
-                rpc.Invoke("ValheimPlayerCards_Ready", ready);
+                rpc.Invoke(Protocol.RpcReady, ready);
                 Plugin.Log.LogInfo($"{who} has ValheimPlayerCards.");
             }
             catch (Exception e)
@@ -168,7 +168,7 @@ namespace ValheimPlayerCards
             {
                 // Only upload protocol 1 is handled; other versions are dropped without a log
                 // line.
-                if (pkg.ReadInt() != 1)
+                if (pkg.ReadInt() != Protocol.Version)
                 {
                     return;
                 }

@@ -16,7 +16,7 @@ namespace Tests
             game.StartServer();
             var peer = new RawPeer(game, "Astrid");
             peer.Call(Protocol.RpcHello, w => w.Write(2));
-            peer.Call(Protocol.RpcHello, w => w.Write(1));
+            peer.Call(Protocol.RpcHello, w => w.Write(Protocol.Version));
             game.RunUntil(() => peer.HasData);
 
             var (method, ready) = peer.Receive();

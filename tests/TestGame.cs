@@ -152,7 +152,7 @@ namespace Tests
             foreach (int i in order.Length > 0 ? order : Enumerable.Range(0, chunks).ToArray())
                 Call(Protocol.RpcUpload, w =>
                 {
-                    w.Write(1); w.Write(id); w.Write(i); w.Write(chunks); w.Write(bytes.Length);
+                    w.Write(Protocol.Version); w.Write(id); w.Write(i); w.Write(chunks); w.Write(bytes.Length);
                     byte[] part = bytes.Skip(i * Protocol.ChunkSize).Take(Protocol.ChunkSize).ToArray();
                     w.Write(part.Length); w.Write(part);
                 });

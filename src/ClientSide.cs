@@ -119,7 +119,7 @@ namespace ValheimPlayerCards
                 ServerIcons.Clear();
                 // The count comes from the server, so it is capped at 2000 to keep a bad value
                 // from reading or allocating without end.
-                int icons = Math.Min(pkg.ReadInt(), 2000);
+                int icons = Math.Min(pkg.ReadInt(), Protocol.MaxKnownIcons);
                 for (int i = 0; i < icons; i++) ServerIcons.Add(pkg.ReadString());
                 _serverReady = true;
                 _sentSignature = null;   // make sure a card exists after (re)connecting
@@ -282,7 +282,7 @@ namespace ValheimPlayerCards
                 byte[] png = null;
                 // The server's largest side wins when it gave one; otherwise 2048 is used.
                 yield return PortraitRenderer.Render(player, ByteLimit(),
-                    _serverMaxSide > 0 ? _serverMaxSide : 2048, r => png = r);
+                    _serverMaxSide > 0 ? _serverMaxSide : Protocol.MaxImageSide, r => png = r);
                 // Recorded before the checks below, so the same gear is not rendered again in a
                 // loop when rendering or sending fails.
                 _sentSignature = sig;
@@ -375,7 +375,7 @@ namespace ValheimPlayerCards
                     if (kv.Key == PlayerStatType.BiomesFound) continue;
                     payload.Stats.Add(new StatInfo { Id = kv.Key.ToString(), Value = kv.Value });
                     // At most 512 statistics are sent.
-                    if (payload.Stats.Count >= 512) break;
+                    if (payload.Stats.Count >= Protocol.MaxStats) break;
                 }
             }
             return payload;
@@ -389,7 +389,7 @@ namespace ValheimPlayerCards
                 ItemDrop.ItemData item = e.Item2;
                 if (item == null || item.m_dropPrefab == null) continue;
                 // At most 24 new icons go with one card; the rest follow with later cards.
-                if (payload.Icons.Count >= 24) break;
+                if (payload.Icons.Count >= Protocol.MaxIcons) break;
 
                 string key = PlayerStore.IconKey(item.m_dropPrefab.name, item.m_variant);
                 if (ServerIcons.Contains(key)) continue;
@@ -400,7 +400,7 @@ namespace ValheimPlayerCards
                 {
                     byte[] png = IconRenderer.Render(item.GetIcon());
                     // Icons above 48 KB are dropped rather than sent.
-                    if (png != null && png.Length <= 48 * 1024)
+                    if (png != null && png.Length <= Protocol.MaxIconBytes)
                         payload.Icons.Add(new IconInfo { Key = key, Png = png });
                 }
                 catch (Exception ex)
@@ -430,8 +430,8 @@ namespace ValheimPlayerCards
             {
                 // 60000-byte pieces; for example, 130000 bytes make three chunks of 60000, 60000
                 // and 10000.
-                int offset = i * 60000;
-                int len = Math.Min(60000, bytes.Length - offset);
+                int offset = i * Protocol.ChunkSize;
+                int len = Math.Min(Protocol.ChunkSize, bytes.Length - offset);
                 byte[] part = new byte[len];
                 Buffer.BlockCopy(bytes, offset, part, 0, len);
 

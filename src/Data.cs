@@ -118,8 +118,8 @@ namespace ValheimPlayerCards
         public const int MaxIconSide = 128;
 
         /// <summary>
-        /// The most distinct icons one peer may introduce over its whole
-        /// session.
+        /// The most icon names the server lists in its Ready reply, and
+        /// the client reads from it.
         /// </summary>
         public const int MaxKnownIcons = 2000;
 

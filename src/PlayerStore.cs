@@ -210,7 +210,7 @@ internal static class PlayerStore
             if (!Protocol.TryReadPngSize(icon.Png, out var iw, out var ih)) continue;
             // Icons larger than 128 pixels on either side, or whose size cannot be read, are
             // dropped.
-            if (iw > 128 || ih > 128) continue;
+            if (iw > Protocol.MaxIconSide || ih > Protocol.MaxIconSide) continue;
             WriteAtomic(Path.Combine(_dir, "icons", key + ".png"), icon.Png);
             IconKeys.Add(key);
             newIcons++;
@@ -311,7 +311,7 @@ internal static class PlayerStore
             {
                 ["title"] = string.IsNullOrWhiteSpace(Plugin.PageTitle.Value) ? ServerName() : Plugin.PageTitle.Value.Trim(),
                 ["world"] = ZNet.World != null ? ZNet.World.m_name : "",
-                ["version"] = "0.2.1",
+                ["version"] = Plugin.Version,
                 ["language"] = Plugin.PageLanguage.Value,
                 ["now"] = now,
                 ["online"] = online,

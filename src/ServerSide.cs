@@ -122,11 +122,11 @@ namespace ValheimPlayerCards
                 ready.Write(Protocol.Version);
                 ready.Write(MaxBytes);
                 ready.Write(Plugin.ServerMinIntervalSeconds.Value);
-                ready.Write(2048);
+                ready.Write(Protocol.MaxImageSide);
 
                 // At most 2000 icon names are sent, which keeps the reply bounded however many
                 // icons the store holds.
-                List<string> icons = PlayerStore.KnownIcons.Take(2000).ToList();
+                List<string> icons = PlayerStore.KnownIcons.Take(Protocol.MaxKnownIcons).ToList();
                 ready.Write(icons.Count);
                 foreach (string name in icons)
                 {
@@ -230,7 +230,7 @@ namespace ValheimPlayerCards
                 // Every chunk but the last must be exactly 60000 bytes and the last must fill the
                 // rest; 130000 bytes arrive as 60000, 60000, 10000.
                 bool last = index == up.Count - 1;
-                int expect = last ? up.Buffer.Length - up.Written : 60000;
+                int expect = last ? up.Buffer.Length - up.Written : Protocol.ChunkSize;
                 // Out-of-order, wrongly sized or over-120-second uploads are thrown away whole;
                 // the client has to begin again at index 0.
                 if (index != up.Next || chunk.Length != expect || Time.realtimeSinceStartup - up.Started > 120f)
@@ -282,7 +282,7 @@ namespace ValheimPlayerCards
             }
 
             // The PNG header is the only part of the image looked at.
-            if (!Protocol.TryReadPngSize(card.Png, out int width, out int height) || width > 2048 || height > 2048)
+            if (!Protocol.TryReadPngSize(card.Png, out int width, out int height) || width > Protocol.MaxImageSide || height > Protocol.MaxImageSide)
             {
                 Plugin.Log.LogWarning($"Portrait from {playerName} is not a valid PNG, ignored.");
                 return;

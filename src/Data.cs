@@ -296,8 +296,8 @@ namespace ValheimPlayerCards
             }
 
             // Big-endian; a value with the top bit set turns negative and fails the check below.
-            width = (int)((uint)png[16] << 24 | (uint)png[17] << 16 | (uint)png[18] << 8 | png[19]);
-            height = (int)((uint)png[20] << 24 | (uint)png[21] << 16 | (uint)png[22] << 8 | png[23]);
+            width = png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19];
+            height = png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23];
             return width > 0 && height > 0;
         }
 

@@ -81,8 +81,8 @@ namespace ValheimPlayerCards
         /// </summary>
         public static IEnumerator Render(Player player, int maxBytes, int maxSide, Action<byte[]> done)
         {
-            var clone = null as GameObject;
-            var png = null as byte[];
+            GameObject clone = null;
+            byte[] png = null;
             List<Texture2D> pinned = null;
             try
             {

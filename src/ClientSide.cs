@@ -233,13 +233,13 @@ namespace ValheimPlayerCards
                     continue;   // handled via the weapon lines below
                 sb.Append(e.Item1).Append('=').Append(ItemKey(e.Item2)).Append(';');
             }
-            List<string> w = new List<string> {
+            List<string> weapons = new List<string> {
                 ItemKey(RightItem(p)), ItemKey(LeftItem(p)),
                 ItemKey(HiddenRightItem(p)), ItemKey(HiddenLeftItem(p)) };
             // Example: drawing or sheathing weapons only swaps hand and back entries, so sorting
             // keeps the same four keys in the same order.
-            w.Sort(StringComparer.Ordinal);   // the active set must not flip an unchanged signature
-            sb.Append("weapons=").Append(string.Join(",", w)).Append(';');
+            weapons.Sort(StringComparer.Ordinal);   // the active set must not flip an unchanged signature
+            sb.Append("weapons=").Append(string.Join(",", weapons)).Append(';');
             sb.Append("hair=").Append(HairItem(p)).Append(";beard=").Append(BeardItem(p)).Append(';');
             ZDO zdo = p.GetComponent<ZNetView>()?.GetZDO();
             if (zdo != null)

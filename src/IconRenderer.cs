@@ -18,11 +18,11 @@ namespace ValheimPlayerCards
             Rect uv = new Rect(t.x / src.width, t.y / src.height, t.width / src.width, t.height / src.height);
 
             // Fit the icon's own aspect ratio inside the square, centered.
-            float icon = t.width / t.height;
+            float aspect = t.width / t.height;
             // Example: a 128×64 icon (ratio 2) is drawn at 64×32, starting at y = 16.
-            Rect dst = icon >= 1f
-                ? new Rect(0, (Size - Size / icon) / 2f, Size, Size / icon)
-                : new Rect((Size - Size * icon) / 2f, 0, Size * icon, Size);
+            Rect dst = aspect >= 1f
+                ? new Rect(0, (Size - Size / aspect) / 2f, Size, Size / aspect)
+                : new Rect((Size - Size * aspect) / 2f, 0, Size * aspect, Size);
 
             RenderTexture rt = RenderTexture.GetTemporary(Size, Size, 0, RenderTextureFormat.ARGB32);
             RenderTexture prev = RenderTexture.active;

@@ -461,14 +461,14 @@ namespace ValheimPlayerCards
                 return null;
             }
 
-            var low = sprite.texture;
+            var rendered = sprite.texture;
             Color32[] pixels;
             // The rendered sprite and texture are freed even if the pixel read fails.
-            try { pixels = low.GetPixels32(); }
+            try { pixels = rendered.GetPixels32(); }
             finally
             {
                 UnityEngine.Object.Destroy(sprite);
-                UnityEngine.Object.Destroy(low);
+                UnityEngine.Object.Destroy(rendered);
             }
 
             var scale = 1.0f;

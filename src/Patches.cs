@@ -1,4 +1,3 @@
-using System.Linq;
 using HarmonyLib;
 
 namespace ValheimPlayerCards
@@ -28,7 +27,7 @@ namespace ValheimPlayerCards
         [HarmonyPostfix, HarmonyPatch("RPC_PeerInfo")]
         private static void RPC_PeerInfo(ZNet __instance, ZRpc rpc)
         {
-            if (__instance.IsServer()) PlayerStore.OnPlayerJoined(__instance.GetPeers().FirstOrDefault(p => p.m_rpc == rpc));
+            if (__instance.IsServer()) PlayerStore.OnPlayerJoined(ServerSide.FindPeer(rpc));
         }
 
         [HarmonyPostfix, HarmonyPatch("Disconnect")]

@@ -81,7 +81,7 @@ namespace ValheimPlayerCards
             PlayerStore.OnPeerLeft(peer);
         }
 
-        private static ZNetPeer FindPeer(ZRpc rpc)
+        internal static ZNetPeer FindPeer(ZRpc rpc)
         {
             ZNet net = ZNet.instance;
             if (net == null)

@@ -39,8 +39,11 @@ internal sealed class StatRecord { public string id = ""; public float value; }
 internal static class RecordJson
 {
     public static Dictionary<string, object> ToJson(object record) =>
-        record.GetType().GetFields().ToDictionary(f => f.Name, f => f.GetValue(record) is IList list
-            ? list.Cast<object>().Select(ToJson).ToList<object>() : f.GetValue(record));
+        record.GetType().GetFields().ToDictionary(f => f.Name, f => f.GetValue(record) switch
+        {
+            IList list => list.Cast<object>().Select(ToJson).ToList<object>(),
+            var value => value,
+        });
 
     // A missing key keeps the field's default; a list holds the entries that are objects.
     public static object FromJson(Type type, IDictionary<string, object> json)
